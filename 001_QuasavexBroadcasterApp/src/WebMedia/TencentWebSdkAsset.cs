@@ -1,0 +1,65 @@
+using System.IO;
+
+namespace Quasavex.Broadcaster.App.WebMedia;
+
+/// <summary>
+/// Reviewed ownership point for the third-party TXLivePusher asset. External files are allowed only
+/// for isolated real integration probes; untrusted startup/UI/policy paths never retarget this path.
+/// </summary>
+internal static class TencentWebSdkAsset
+{
+    internal static readonly string BundledRelativePath = Path.Combine("WebMedia", "TencentAudioBridge", "vendor", "TXLivePusher-2.1.1.min.js");
+    internal const string ExternalFileEnvironmentKey = "QUASAVEX_TENCENT_WEB_SDK_FILE";
+    internal const string ApprovedSha256 = "585C323385EB2DC1274E569799B8EF923354AA8A0BD0196F7EFAB6C9BDE20A27";
+    internal const string FileName = "TXLivePusher-2.1.1.min.js";
+
+    internal static string ResolvePath(string appBaseDirectory, bool allowExternalDevelopmentOrTestFile, string? externalFilePath)
+    {
+        try
+        {
+            if (string.IsNullOrWhiteSpace(appBaseDirectory))
+            {
+                throw new InvalidOperationException();
+            }
+
+            // The bundled copy always wins; the external path is consulted only when no bundled
+            // file exists.
+            string bundled = Path.GetFullPath(Path.Combine(appBaseDirectory, BundledRelativePath));
+            if (File.Exists(bundled))
+            {
+                return bundled;
+            }
+
+            // The external file is used only with the explicit flag and a non-blank path.
+            if (allowExternalDevelopmentOrTestFile && !string.IsNullOrWhiteSpace(externalFilePath))
+            {
+                string external = Path.GetFullPath(externalFilePath!);
+                if (File.Exists(external))
+                {
+                    return external;
+                }
+            }
+
+            throw Unavailable();
+        }
+        catch (TencentWebSdkAssetException)
+        {
+            throw;
+        }
+        catch
+        {
+            throw Unavailable();
+        }
+    }
+
+    private static TencentWebSdkAssetException Unavailable()
+        => new();
+}
+
+internal sealed class TencentWebSdkAssetException : InvalidOperationException
+{
+    public TencentWebSdkAssetException()
+        : base("The reviewed TXLivePusher SDK asset is unavailable.")
+    {
+    }
+}
