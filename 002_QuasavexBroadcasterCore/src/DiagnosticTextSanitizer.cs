@@ -138,17 +138,23 @@ public static class DiagnosticTextSanitizer
             }
 
             const string protocolSlashes = "//";
-            for (var i = urlIndex; i < urlIndex + protocolSlashes.Length; i++)
+            for (var i = urlIndex; i <= urlIndex + protocolSlashes.Length; i++)
             {
                 result.Add(value[i]);
             }
 
-            var tokenIndex = urlIndex + protocolSlashes.Length;
+            var tokenIndex = urlIndex + 1 + protocolSlashes.Length;
             var tokenEnd = ConsumeBroadcastUrlToken(span, tokenIndex);
-            foreach (var _ in span[tokenIndex..tokenEnd])
+            // Only the host stays readable: user info, the path (which can name a stream key) and
+            // the query (which carries the signature) are redacted.
+            var token = span[tokenIndex..tokenEnd];
+            var authorityEnd = token.IndexOfAny('/', '?', '#');
+            var authority = authorityEnd < 0 ? token : token[..authorityEnd];
+            authority = authority[(authority.LastIndexOf('@') + 1)..];
+            result.AddRange(authority);
+            if (authority.Length != token.Length)
             {
-                result.Add(value[tokenIndex]);
-                tokenIndex++;
+                result.AddRange($"/{SensitivePlaceholder}");
             }
 
             index = tokenEnd;

@@ -36,7 +36,11 @@ public static partial class SensitiveDataSanitizer
 
     private static string RedactBroadcastUrl(string value)
     {
-        return value;
+        // Only the scheme and host stay readable: user info, the path (which can name a stream
+        // key) and the query (which carries the signature) are redacted.
+        return Uri.TryCreate(value, UriKind.Absolute, out Uri? url) && !string.IsNullOrEmpty(url.Authority)
+            ? $"{url.Scheme}://{url.Authority}/{Placeholder}"
+            : Placeholder;
     }
 
     [GeneratedRegex(@"(?i)\b(?:webrtc|https?|rtmps?|trtc)://[^\s\""'<>]+", RegexOptions.CultureInvariant)]

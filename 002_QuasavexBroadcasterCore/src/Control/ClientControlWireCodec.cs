@@ -702,6 +702,19 @@ public static partial class ClientControlWireCodec
         }
     }
 
+    private static void ValidateHeartbeat(ClientHeartbeat heartbeat)
+    {
+        RequireOutboundIdentifier(heartbeat.ClientId, "heartbeat_client_id_invalid");
+        // The state is written by name, an epoch follows the same at-least-1 rule as the ack, and
+        // the level must be a 0..1 number because the JSON writer cannot carry NaN or infinity.
+        if (!Enum.IsDefined(heartbeat.State)
+            || heartbeat.Epoch is < 1
+            || heartbeat.AudioLevel is not (>= 0f and <= 1f))
+        {
+            throw ProtocolError("heartbeat_invalid");
+        }
+    }
+
     private static bool IsSafeErrorCode(string? value)
     {
         // Error codes are limited to 128 ASCII letters, digits and _-.: characters, so outbound

@@ -15,7 +15,11 @@ namespace Quasavex.Broadcaster.Core.Devices
         Recovered,
         IgnoredNotRequested,
         Stopped,
-        AlreadyStopped
+        AlreadyStopped,
+        /// <summary>
+        /// A newer start or stop was published while this request waited, so it did not act.
+        /// </summary>
+        IgnoredSuperseded
     }
 
     /// <summary>

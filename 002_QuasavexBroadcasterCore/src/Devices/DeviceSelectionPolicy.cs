@@ -61,11 +61,11 @@ public static class DeviceSelectionPolicy
             : null;
 
         return verified.Length == 0
-            ? new(current is null ? DeviceSelectionOutcome.NoAutomatableDevice : DeviceSelectionOutcome.KeptCurrent, current,
+            ? new(current is null ? DeviceSelectionOutcome.NoSafeSelection : DeviceSelectionOutcome.KeptCurrentNoCandidate, current,
                 "No verified endpoint candidate exists; the current endpoint was kept when possible.")
-            : new(current is null ? DeviceSelectionOutcome.NoAutomatableDevice : DeviceSelectionOutcome.AmbiguousDevice, current,
+            : new(current is null ? DeviceSelectionOutcome.NoSafeSelection : DeviceSelectionOutcome.KeptCurrentAmbiguous, current,
                 "More than one verified endpoint candidate exists; no endpoint was guessed.");
     }
 }
 
-public sealed record EndpointLifecycleResult(EndpointLifecycleOutcome Outcome, string? EndpointId);
+public sealed record EndpointLifecycleResult(EndpointLifecycleOutcome Outcome, string? EndpointId = null);

@@ -204,12 +204,12 @@ public sealed class EndpointMediaLifecycleCoordinator
             return IgnoredResult(endpoint);
         }
 
-        // Restarted means the lifecycle was running on another endpoint; SwitchedEndpoint means
-        // only stale state had to be stopped.
+        // Switched means the lifecycle was running on another endpoint; Recovered means only
+        // stale state had to be stopped.
         EndpointLifecycleOutcome outcome = wasRunning
-            ? EndpointLifecycleOutcome.Restarted
+            ? EndpointLifecycleOutcome.Switched
             : hadPriorLifecycle
-            ? EndpointLifecycleOutcome.SwitchedEndpoint
+            ? EndpointLifecycleOutcome.Recovered
             : EndpointLifecycleOutcome.Started;
         return new EndpointLifecycleResult(outcome, endpoint.StableId);
     }

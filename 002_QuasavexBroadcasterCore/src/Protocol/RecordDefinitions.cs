@@ -32,9 +32,9 @@ public sealed record ProtocolApplyResult(
     bool EffectConfirmed = true)
 {
     /// <summary>
-    /// Idempotent counts as applied, so a repeated command reports success like the first.
+    /// Duplicate counts as applied, so a repeated command reports success like the first.
     /// </summary>
-    public bool IsApplied => Outcome is ProtocolApplyOutcome.Applied or ProtocolApplyOutcome.Idempotent;
+    public bool IsApplied => Outcome is ProtocolApplyOutcome.Applied or ProtocolApplyOutcome.Duplicate;
 
     /// <summary>
     /// Counts as finished only when the command was applied, including an idempotent repeat, and
