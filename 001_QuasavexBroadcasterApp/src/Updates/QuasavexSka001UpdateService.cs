@@ -18,3 +18,14 @@ internal sealed record BroadcasterUpdateManifest(
 internal sealed record BroadcasterUpdateCheckResult(
     BroadcasterUpdateCheckStatus Status,
     BroadcasterUpdateManifest? Manifest);
+
+internal enum BroadcasterUpdateCheckStatus
+{
+    UpToDate,
+    UpdateAvailable
+}
+
+/// <summary>
+/// A verified package unpacked under the update root, ready for BroadcasterUpdateHelper.Launch.
+/// </summary>
+internal sealed record PreparedBroadcasterUpdate(string PackageDirectory, string ExecutablePath);

@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using System.Text.Json;
+using TencentAudioBridge.Host.Protocol;
 
 namespace Quasavex.Broadcaster.App.WebMedia;
 

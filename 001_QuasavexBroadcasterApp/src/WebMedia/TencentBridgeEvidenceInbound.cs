@@ -7,11 +7,11 @@ namespace Quasavex.Broadcaster.App.WebMedia;
 /// accompany it.
 /// </summary>
 internal sealed record TencentBridgeEvidenceInbound(
-    string RequestId,
+    string? RequestId,
     long Generation,
     TencentBridgeEvidenceKind EvidenceKind,
-    TencentAudioBridgeConnectionStatus ConnectionStatus,
-    DateTimeOffset? StatisticsAtUtc,
-    long? AudioBitrateBitsPerSecond,
-    long? AudioPacketsSent)
+    TencentAudioBridgeConnectionStatus ConnectionStatus = TencentAudioBridgeConnectionStatus.Unknown,
+    DateTimeOffset? StatisticsAtUtc = null,
+    long? AudioBitrateBitsPerSecond = null,
+    long? AudioPacketsSent = null)
     : TencentBridgeInbound(RequestId, Generation);

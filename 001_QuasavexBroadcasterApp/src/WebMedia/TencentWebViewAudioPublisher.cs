@@ -43,7 +43,7 @@ public sealed class TencentWebViewAudioPublisher : IAudioPublisher
         _host.Faulted += HostOnFaulted;
     }
 
-    public PublisherTransportKind TransportKind => PublisherTransportKind.TencentWebBridge;
+    public PublisherTransportKind TransportKind => PublisherTransportKind.TencentCloudCssWebRtc;
     public PublisherState State
     {
         get { lock (_stateGate) return _state; }
@@ -114,7 +114,7 @@ public sealed class TencentWebViewAudioPublisher : IAudioPublisher
                 _latestSignedUrl = session.SignedPushUrl;
                 _latestUrlExpiry = session.UrlExpiresAt;
             }
-            Transition(PublisherState.Starting, session.LocalSessionGeneration);
+            Transition(PublisherState.Connecting, session.LocalSessionGeneration);
             try
             {
                 await _dispatcher.InvokeAsync(() => _host.StartMicrophoneAsync(
@@ -133,7 +133,7 @@ public sealed class TencentWebViewAudioPublisher : IAudioPublisher
                 // intact.
                 await StopHostSafelyAsync(session.LocalSessionGeneration).ConfigureAwait(false);
                 ClearSensitiveSession(session.LocalSessionGeneration);
-                Transition(PublisherState.Failed, session.LocalSessionGeneration);
+                Transition(PublisherState.Faulted, session.LocalSessionGeneration);
                 ExceptionDispatchInfo.Capture(ex).Throw();
             }
         }
@@ -150,7 +150,7 @@ public sealed class TencentWebViewAudioPublisher : IAudioPublisher
         cancellationToken.ThrowIfCancellationRequested();
         lock (_stateGate)
         {
-            if (_activeGeneration < 1 || _state is PublisherState.Idle or PublisherState.Stopped or PublisherState.Failed)
+            if (_activeGeneration < 1 || _state is PublisherState.Idle or PublisherState.Stopped or PublisherState.Faulted)
                 throw new InvalidOperationException("WEB_PUBLISHER_NOT_ACTIVE");
         }
         return Task.CompletedTask;
@@ -161,7 +161,7 @@ public sealed class TencentWebViewAudioPublisher : IAudioPublisher
         ArgumentNullException.ThrowIfNull(refresh);
         ArgumentNullException.ThrowIfNull(refresh.SignedUrl);
         cancellationToken.ThrowIfCancellationRequested();
-        if (refresh.Purpose != SignedUrlPurpose.Push || refresh.UrlExpiresAt.Offset != TimeSpan.Zero ||
+        if (refresh.Purpose != SignedUrlPurpose.CLIENT_PUSH || refresh.UrlExpiresAt.Offset != TimeSpan.Zero ||
             refresh.UrlExpiresAt <= DateTimeOffset.UtcNow)
         {
             throw new InvalidOperationException("CLIENT_PUSH_REFRESH_INVALID");
@@ -245,7 +245,7 @@ public sealed class TencentWebViewAudioPublisher : IAudioPublisher
             {
                 // The session data is kept when the host stop fails, so the generation stays
                 // active and stop can be retried.
-                Transition(PublisherState.Failed, generation);
+                Transition(PublisherState.Faulted, generation);
                 throw;
             }
         }
@@ -275,7 +275,7 @@ public sealed class TencentWebViewAudioPublisher : IAudioPublisher
         // re-locks to write it.
         var state = ResolvePublisherState(State, args.State);
         Transition(state, args.Generation, args.Code.ToString());
-        if (state == PublisherState.Failed)
+        if (state == PublisherState.Faulted)
             Faulted?.Invoke(this, new PublisherFaultEventArgs(
                 new InvalidOperationException($"TENCENT_WEB_BRIDGE_{args.Code}"), args.Generation));
     }
@@ -290,17 +290,17 @@ public sealed class TencentWebViewAudioPublisher : IAudioPublisher
         {
             TencentAudioBridgeState.Starting or TencentAudioBridgeState.Capturing or
             TencentAudioBridgeState.PushStartAccepted or TencentAudioBridgeState.SdkConnecting or
-            TencentAudioBridgeState.SdkConnectedUnverified or TencentAudioBridgeState.Switching => PublisherState.Starting,
+            TencentAudioBridgeState.SdkConnectedUnverified or TencentAudioBridgeState.Switching => PublisherState.Connecting,
             TencentAudioBridgeState.LocalSendingEvidence => PublisherState.Publishing,
-            TencentAudioBridgeState.SdkReconnecting => PublisherState.SdkReconnecting,
+            TencentAudioBridgeState.SdkReconnecting => PublisherState.Reconnecting,
             TencentAudioBridgeState.Stopping => PublisherState.Stopping,
             TencentAudioBridgeState.Stopped => PublisherState.Stopped,
-            TencentAudioBridgeState.Failed or TencentAudioBridgeState.Rejected => PublisherState.Failed,
+            TencentAudioBridgeState.Failed or TencentAudioBridgeState.Rejected => PublisherState.Faulted,
             _ => current
         };
         // Switching microphones reports Starting-type bridge states, and this keeps a live
         // Publishing session from dropping back to Starting.
-        if (current == PublisherState.Publishing && mapped == PublisherState.Starting)
+        if (current == PublisherState.Publishing && mapped == PublisherState.Connecting)
             return current;
         return mapped;
     }
@@ -311,7 +311,7 @@ public sealed class TencentWebViewAudioPublisher : IAudioPublisher
             if (_activeGeneration < 1 || args.Generation != _activeGeneration)
                 return;
 
-        Transition(PublisherState.Failed, args.Generation, args.Code.ToString());
+        Transition(PublisherState.Faulted, args.Generation, args.Code.ToString());
         Faulted?.Invoke(this, new PublisherFaultEventArgs(
             new InvalidOperationException($"TENCENT_WEB_HOST_{args.Code}"), args.Generation));
     }
