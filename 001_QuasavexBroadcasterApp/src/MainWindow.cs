@@ -1,9 +1,11 @@
 using System.IO;
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Win32;
 using Quasavex.Broadcaster.App.Diagnostics;
+using Quasavex.Broadcaster.App.Updates;
 using Quasavex.Broadcaster.App.WebMedia;
 
 namespace Quasavex.Broadcaster.App;
@@ -48,10 +50,36 @@ internal sealed class MainWindow : Window
         _microphones.SelectionChanged += async (_, _) => await RunLoggedAsync("MICROPHONE_SWITCH_FAILED", () => _publisher.SwitchToSelectedMicrophoneAsync(CancellationToken.None));
         Loaded += async (_, _) => await RunLoggedAsync("MICROPHONE_LIST_FAILED", async () =>
             _microphones.ItemsSource = await _bridge.ListMicrophonesAsync(CancellationToken.None));
+        Loaded += async (_, _) => await RunLoggedAsync("UPDATE_ABANDONED", CheckForUpdateAsync);
 
         var export = new Button { Content = "导出诊断包", Padding = new Thickness(12, 4, 12, 4) };
         export.Click += async (_, _) => await ExportDiagnosticsAsync();
         Content = new StackPanel { Margin = new Thickness(16), Children = { view, _microphones, _pushState, _status, export } };
+    }
+
+    /// <summary>
+    /// Checks only when the manifest address is set. An accepted update is staged, handed to the
+    /// update helper, and this instance shuts down so the helper can swap the install.
+    /// </summary>
+    private async Task CheckForUpdateAsync()
+    {
+        if (!Uri.TryCreate(Environment.GetEnvironmentVariable(QuasavexSka001UpdateService.ManifestUrlEnvironmentKey), UriKind.Absolute, out Uri? manifestUri))
+        {
+            return;
+        }
+
+        using var httpClient = new HttpClient();
+        var updates = new QuasavexSka001UpdateService(httpClient, manifestUri);
+        BroadcasterUpdateCheckResult check = await updates.CheckAsync(CancellationToken.None);
+        if (check.Manifest is null || MessageBox.Show(this,
+                $"发现新版本 {check.Manifest.Version}。\n{check.Manifest.ReleaseNotes}\n现在更新吗？", Title, MessageBoxButton.YesNo) != MessageBoxResult.Yes)
+        {
+            return;
+        }
+
+        PreparedBroadcasterUpdate prepared = await updates.PrepareAsync(check.Manifest, CancellationToken.None);
+        BroadcasterUpdateHelper.Launch(prepared, AppContext.BaseDirectory);
+        Application.Current.Shutdown();
     }
 
     private static async Task RunLoggedAsync(string eventCode, Func<Task> action)
@@ -62,7 +90,7 @@ internal sealed class MainWindow : Window
         }
         catch (Exception exception)
         {
-            BroadcasterDiagnosticLog.Current.Error(eventCode, "浏览器音频桥操作失败。", exception);
+            BroadcasterDiagnosticLog.Current.Error(eventCode, "后台操作失败，程序继续运行。", exception);
         }
     }
 
