@@ -299,7 +299,7 @@ public sealed class TencentWebViewAudioPublisher : IAudioPublisher
             _ => current
         };
         // Switching microphones reports Starting-type bridge states, and this keeps a live
-        // Publishing session from dropping back to Starting.
+        // Publishing session from dropping back to Connecting.
         if (current == PublisherState.Publishing && mapped == PublisherState.Connecting)
             return current;
         return mapped;

@@ -46,7 +46,7 @@ public sealed class WebPublishingTests
         Assert.Equal(new TencentAudioBridgeEvidence(1, true), host.Evidence);
 
         page.EmitPushStatus(1, 3);
-        Assert.Equal(PublisherState.Reconnecting, publisher.State);
+        Assert.Equal((PublisherState.Reconnecting, false), (publisher.State, host.Evidence.HasConnectedLocalSendEvidence));
         await publisher.UpdateSignedUrlAsync(new RefreshSignedUrl("t1", "l1", 1, SignedUrlPurpose.CLIENT_PUSH,
             SensitiveUrl.FromAbsolute("webrtc://push.example.com/live/s1?txSecret=b"), DateTimeOffset.UtcNow.AddMinutes(20)), default);
         Assert.Equal("webrtc://push.example.com/live/s1?txSecret=b", page.SignedUrl);
