@@ -402,13 +402,18 @@ internal static class BroadcasterUpdateHelper
         }
     }
 
-    private static void EnsureUnderUpdateRoot(string path)
-    {
-        var updateRoot = Path.GetFullPath(Path.Combine(
+    /// <summary>
+    /// The per-user folder that every staged package and health marker must sit under.
+    /// </summary>
+    internal static string UpdateRoot => Path.GetFullPath(Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Quasavex",
             "Broadcaster",
-            "updates")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            "updates"));
+
+    private static void EnsureUnderUpdateRoot(string path)
+    {
+        var updateRoot = UpdateRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         if (!Path.GetFullPath(path).StartsWith(updateRoot, StringComparison.OrdinalIgnoreCase))
         {
             throw new BroadcasterUpdateException("UPDATE_HELPER_SOURCE_UNTRUSTED");

@@ -42,17 +42,11 @@ internal sealed class QuasavexSka001UpdateService
     private const string ExecutableName = "Quasavex.Broadcaster.App.exe";
     private readonly HttpClient _httpClient;
     private readonly Uri _manifestUri;
-    private readonly string _updateRoot;
 
     internal QuasavexSka001UpdateService(HttpClient httpClient, Uri manifestUri)
     {
         _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
         _manifestUri = manifestUri ?? throw new ArgumentNullException(nameof(manifestUri));
-        _updateRoot = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "Quasavex",
-            "Broadcaster",
-            "updates");
     }
 
     internal async Task<BroadcasterUpdateCheckResult> CheckAsync(CancellationToken cancellationToken)
@@ -80,8 +74,9 @@ internal sealed class QuasavexSka001UpdateService
     {
         ArgumentNullException.ThrowIfNull(manifest);
         var diagnostics = BroadcasterDiagnosticLog.Current;
-        // A fresh directory per attempt, so no earlier download can mix into this package.
-        string stagingDirectory = Path.Combine(_updateRoot, $"{manifest.Version}-{Guid.NewGuid():N}");
+        // A fresh directory per attempt under the helper's update root, so the helper accepts the
+        // package and no earlier download can mix into it.
+        string stagingDirectory = Path.Combine(BroadcasterUpdateHelper.UpdateRoot, $"{manifest.Version}-{Guid.NewGuid():N}");
         string packagePath = Path.Combine(stagingDirectory, "package.zip");
         string packageDirectory = Path.Combine(stagingDirectory, "package");
         try
