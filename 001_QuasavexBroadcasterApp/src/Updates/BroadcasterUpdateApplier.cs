@@ -85,7 +85,9 @@ internal static class BroadcasterUpdateHelper
     internal static void Launch(PreparedBroadcasterUpdate prepared, string targetDirectory)
     {
         ArgumentNullException.ThrowIfNull(prepared);
-        var normalizedTarget = Path.GetFullPath(targetDirectory);
+        // The helper puts its backup in the target's parent; with a trailing separator, as
+        // AppContext.BaseDirectory has, that parent would be the install itself.
+        var normalizedTarget = Path.TrimEndingDirectorySeparator(Path.GetFullPath(targetDirectory));
         // The marker sits beside the package directory, which keeps it under the update root that
         // ValidateRequest later enforces; the GUID keeps each run's marker distinct.
         var healthPath = Path.Combine(Path.GetDirectoryName(prepared.PackageDirectory)!, $"health-{Guid.NewGuid():N}.ok");

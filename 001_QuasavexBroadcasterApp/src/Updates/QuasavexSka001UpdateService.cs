@@ -57,7 +57,9 @@ internal sealed class QuasavexSka001UpdateService
             BroadcasterUpdateManifest manifest = ParseManifest(
                 await _httpClient.GetStringAsync(_manifestUri, cancellationToken).ConfigureAwait(false));
             // Only a strictly newer release is offered; an equal or older one never replaces the install.
-            bool newer = manifest.Version > Version.Parse(ProductVersionInfo.DisplayVersion);
+            // Parts left out count as 0, so "1.0.0.0" equals the three-part display version.
+            static Version Full(Version version) => new(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
+            bool newer = Full(manifest.Version) > Full(Version.Parse(ProductVersionInfo.DisplayVersion));
             diagnostics.Info("UPDATE_CHECK_COMPLETED", newer ? "发现可用的新版本。" : "当前已是最新版本。");
             return newer
                 ? new BroadcasterUpdateCheckResult(BroadcasterUpdateCheckStatus.UpdateAvailable, manifest)

@@ -8,7 +8,19 @@ namespace Quasavex.Broadcaster.Tests.App;
 public sealed class UpdateHelperTests
 {
     private const string Executable = "Quasavex.Broadcaster.App.exe";
-    private const string HealthyScript = "#!/bin/sh\n[ \"$1\" = --update-health-marker ] && echo healthy > \"$2\"\nexit 0\n";
+    /// <summary>
+    /// Writes the health marker when started by the helper, and records its arguments when started
+    /// by Launch (in the package directory), so that the test can replay them as the helper.
+    /// </summary>
+    private const string HealthyScript = """
+        #!/bin/sh
+        case "$1" in
+        --update-health-marker) echo healthy > "$2" ;;
+        --apply-update) printf '%s\n' "$@" > ../launch.tmp && mv ../launch.tmp ../launch.args ;;
+        esac
+        exit 0
+
+        """;
 
     [Fact]
     public void Helper_arguments_are_refused_unless_complete_and_under_the_update_root()
@@ -32,12 +44,23 @@ public sealed class UpdateHelperTests
     }
 
     [Fact]
-    public void Start_applies_an_update_confirmed_by_the_new_versions_health_marker()
+    public async Task An_update_launched_for_the_windows_base_directory_is_applied_and_confirmed_by_its_health_marker()
     {
         (string package, string target) = Stage(HealthyScript);
-        string marker = Path.Combine(Path.GetDirectoryName(package)!, "health.ok");
+        // The window passes AppContext.BaseDirectory, which ends with a separator.
+        BroadcasterUpdateHelper.Launch(new PreparedBroadcasterUpdate(package, Path.Combine(package, Executable)), target + Path.DirectorySeparatorChar);
+        string recorded = Path.Combine(Path.GetDirectoryName(package)!, "launch.args");
+        for (int attempt = 0; attempt < 200 && !File.Exists(recorded); attempt++)
+        {
+            await Task.Delay(50);
+        }
 
-        Assert.Equal(0, Program.Main(Arguments(package, target, Executable, ExitedProcessId(), marker)));
+        string[] arguments = File.ReadAllLines(recorded);
+        // Launch names this test process as the one to wait for, and it never exits.
+        arguments[Array.IndexOf(arguments, "--old-pid") + 1] = ExitedProcessId();
+        string marker = arguments[Array.IndexOf(arguments, "--health-marker") + 1];
+
+        Assert.Equal(0, Program.Main(arguments));
 
         Assert.Equal(HealthyScript, File.ReadAllText(Path.Combine(target, Executable)));
         Assert.Equal(ProductVersionInfo.DisplayVersion, File.ReadAllText(Path.Combine(target, BroadcasterUpdateHelper.OnlineUpdateMarkerName)));

@@ -32,10 +32,13 @@ public sealed class UpdateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task An_equal_version_is_up_to_date()
+    public async Task An_equal_version_is_up_to_date_however_many_parts_it_has()
     {
-        BroadcasterUpdateCheckResult result = await Service(Manifest("1.0.0", Package(executable: true))).CheckAsync(default);
-        Assert.Equal(new BroadcasterUpdateCheckResult(BroadcasterUpdateCheckStatus.UpToDate, null), result);
+        foreach (string version in new[] { "1.0.0", "1.0.0.0" })
+        {
+            BroadcasterUpdateCheckResult result = await Service(Manifest(version, Package(executable: true))).CheckAsync(default);
+            Assert.Equal(new BroadcasterUpdateCheckResult(BroadcasterUpdateCheckStatus.UpToDate, null), result);
+        }
     }
 
     [Fact]
