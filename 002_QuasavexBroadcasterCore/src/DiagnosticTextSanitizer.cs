@@ -72,7 +72,7 @@ public static class DiagnosticTextSanitizer
             }
         }
 
-        return string.Concat(value.AsSpan(0, lastStart), $" {SensitivePlaceholder})");
+        return string.Concat(value.AsSpan(0, lastStart), $" ({SensitivePlaceholder})");
     }
 
     private static string SanitizeLocalPathSuffix(string value)
@@ -100,7 +100,7 @@ public static class DiagnosticTextSanitizer
             return value;
         }
 
-        return string.Concat(value.AsSpan(0, lastStart), $" {LocalPathPlaceholder})");
+        return string.Concat(value.AsSpan(0, lastStart), LocalPathPlaceholder);
     }
 
     private static string SanitizeBroadcastUrlValues(string value)
@@ -247,7 +247,9 @@ public static class DiagnosticTextSanitizer
             return false;
         }
 
-        if (value[0] != '=' && int.TryParse(value.ToString(), out _) == false)
+        // A name counts only where it ends: at white space or a separator, which
+        // TryRedactNamedSensitiveValue then reads.
+        if (value[0] is not ('=' or ':') && !char.IsWhiteSpace(value[0]))
         {
             matchLength = 0;
             return false;
@@ -277,19 +279,24 @@ public static class DiagnosticTextSanitizer
         }
 
         var separatorChar = source[separatorPrefix];
-        if (separatorChar is not (':' or '='))
+        // "Bearer" takes its credential after white space alone; every other name needs ':' or '='.
+        var bearerCredential = separatorChar is not (':' or '=') && separatorPrefix > separator
+            && source.AsSpan(index, matchLength).Equals("bearer", StringComparison.OrdinalIgnoreCase);
+        if (separatorChar is not (':' or '=') && !bearerCredential)
         {
             return false;
         }
 
-        var valueStart = separatorPrefix + 1;
+        var valueStart = bearerCredential ? separatorPrefix : separatorPrefix + 1;
         while (valueStart < source.Length && char.IsWhiteSpace(source[valueStart]))
         {
             valueStart++;
         }
 
         var valueEnd = ConsumeSensitiveValueEnd(source, valueStart);
-        if (valueEnd == valueStart)
+        // A value that is itself a secret's name ("Authorization: Bearer …") is left to that name's
+        // own match, which redacts the credential behind it.
+        if (valueEnd == valueStart || TryMatchSensitiveValueName(source, valueStart, out _))
         {
             return false;
         }

@@ -94,12 +94,25 @@ public sealed class SecurityTests : IDisposable
 
         Assert.Equal("push webrtc://push.example.com/[REDACTED] password=[REDACTED] Bearer [REDACTED]",
             SensitiveDataSanitizer.Sanitize($"push {url} password=hunter2 Bearer xyz"));
-        Assert.Equal("Mic ([REDACTED])", SensitiveDataSanitizer.Sanitize("Mic (046d:0825)"));
 
         Assert.Equal("push webrtc://push.example.com/[REDACTED] token=[REDACTED]", DiagnosticTextSanitizer.Sanitize($"push {url} token=t0k"));
         Assert.Equal("rtmp://cdn.example.com:1935/[REDACTED]", DiagnosticTextSanitizer.Sanitize("rtmp://user:pw@cdn.example.com:1935/app/key"));
-        Assert.DoesNotContain("046d", DiagnosticTextSanitizer.Sanitize("Mic (046d:0825)"));
-        Assert.DoesNotContain("192.168", DiagnosticTextSanitizer.Sanitize("Gateway (192.168.1.20)"));
+    }
+
+    [Fact]
+    public void The_hand_written_sanitizer_redacts_what_its_twin_redacts()
+    {
+        foreach ((string input, string expected) in new[]
+        {
+            ("token: abc123 password = hunter2 token=t2", "token: [REDACTED] password = [REDACTED] token=[REDACTED]"),
+            ("Authorization: Bearer eyJhbGciOi.abc.def; retry", "Authorization: Bearer [REDACTED]; retry"),
+            ("Mic (1b3f:2008)", "Mic ([REDACTED])"),
+            ("Gateway (10.0.0.7)", "Gateway[LOCAL_PATH]")
+        })
+        {
+            Assert.Equal(expected, SensitiveDataSanitizer.Sanitize(input));
+            Assert.Equal(expected, DiagnosticTextSanitizer.Sanitize(input));
+        }
     }
 
     private string Write(string name, string content)
