@@ -1,6 +1,6 @@
-// STAND-IN: plays the browser bridge page (its script, the TXLivePusher SDK and the Tencent cloud
-// behind it), which cannot be had here. It implements the host's page seam for runs and tests, and
-// computes every answer from the commands it gets; it pushes no audio anywhere.
+// STAND-IN: plays the browser bridge page as it runs in WebView2 (bridge.js over the TXLivePusher SDK
+// and the Tencent cloud behind it), which cannot run here. It implements the host's page seam for runs
+// and tests, and computes every answer from the commands it gets; it pushes no audio anywhere.
 using System.Text.Json;
 using Quasavex.Broadcaster.App.WebMedia;
 
