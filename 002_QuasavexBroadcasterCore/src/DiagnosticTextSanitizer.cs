@@ -280,9 +280,10 @@ public static class DiagnosticTextSanitizer
 
         var separatorChar = source[separatorPrefix];
         // "Bearer" takes its credential after white space alone; every other name needs ':' or '='.
-        var bearerCredential = separatorChar is not (':' or '=') && separatorPrefix > separator
+        var namedSeparator = separatorChar is ':' or '=';
+        var bearerCredential = !namedSeparator && separatorPrefix > separator
             && source.AsSpan(index, matchLength).Equals("bearer", StringComparison.OrdinalIgnoreCase);
-        if (separatorChar is not (':' or '=') && !bearerCredential)
+        if (!namedSeparator && !bearerCredential)
         {
             return false;
         }
