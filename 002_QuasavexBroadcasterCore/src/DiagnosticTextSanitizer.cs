@@ -223,14 +223,17 @@ public static class DiagnosticTextSanitizer
                 continue;
             }
 
-            if (!TryMatchSensitiveValueName(value[(index + length)..], out matchLength))
+            // An anchor that carries its own '=' ("pd=") ends before it, so the '=' is read as
+            // its separator like any other name's.
+            var nameLength = key[^1] == '=' ? length - 1 : length;
+            if (!TryMatchSensitiveValueName(value[(index + nameLength)..], out matchLength))
             {
                 continue;
             }
 
             if (IsPreWordCharBoundary(value, index))
             {
-                matchLength = length;
+                matchLength = nameLength;
                 return true;
             }
         }

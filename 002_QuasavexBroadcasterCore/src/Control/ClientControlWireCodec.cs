@@ -405,9 +405,10 @@ public static partial class ClientControlWireCodec
             throw ProtocolError("json_invalid");
         }
 
+        JsonDocument? document = null;
         try
         {
-            JsonDocument document = JsonDocument.Parse(json, new JsonDocumentOptions
+            document = JsonDocument.Parse(json, new JsonDocumentOptions
             {
                 AllowTrailingCommas = false,
                 CommentHandling = JsonCommentHandling.Disallow,
@@ -421,6 +422,8 @@ public static partial class ClientControlWireCodec
         }
         catch (ClientControlProtocolException)
         {
+            // A refused document is never handed to a caller's using, so it is released here.
+            document?.Dispose();
             throw;
         }
         catch (JsonException exception)

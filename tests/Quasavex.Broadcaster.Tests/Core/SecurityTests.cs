@@ -97,6 +97,7 @@ public sealed class SecurityTests : IDisposable
 
         Assert.Equal("push webrtc://push.example.com/[REDACTED] token=[REDACTED]", DiagnosticTextSanitizer.Sanitize($"push {url} token=t0k"));
         Assert.Equal("rtmp://cdn.example.com:1935/[REDACTED]", DiagnosticTextSanitizer.Sanitize("rtmp://user:pw@cdn.example.com:1935/app/key"));
+        Assert.Equal("player pd=[REDACTED] retry", DiagnosticTextSanitizer.Sanitize("player pd=s3cr3t retry"));
     }
 
     [Fact]
