@@ -172,13 +172,13 @@ internal static class BroadcasterUpdateHelper
             diagnostics.Error("UPDATE_APPLY_FAILED", "应用更新失败，正在恢复旧版本。", ex);
 
             // The unhealthy new build is stopped before its directory is moved, since running
-            // files could block the move.
+            // files could block the move; its exit is awaited even when the apply was cancelled.
             if (newProcess is not null && !newProcess.HasExited)
             {
                 try
                 {
                     newProcess.Kill(entireProcessTree: true);
-                    await newProcess.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+                    await newProcess.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false);
                 }
                 catch
                 {

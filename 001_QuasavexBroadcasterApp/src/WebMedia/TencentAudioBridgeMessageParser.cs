@@ -237,9 +237,10 @@ internal static partial class TencentAudioBridgeMessageParser
 
     /// <summary>
     /// Request ids are 1 to 128 characters from letters, digits, dot, underscore, colon and hyphen;
-    /// RequestIdPattern is anchored, so partial matches fail.
+    /// RequestIdPattern is anchored at both ends (\z, so not before a final newline), so partial
+    /// matches fail.
     /// </summary>
-    [GeneratedRegex("^[A-Za-z0-9._:-]{1,128}$", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^[A-Za-z0-9._:-]{1,128}\z", RegexOptions.CultureInvariant)]
     private static partial Regex RequestIdPattern();
 
     /// <summary>

@@ -22,15 +22,8 @@ internal static class TencentWebSdkAsset
                 throw new InvalidOperationException();
             }
 
-            // The bundled copy always wins; the external path is consulted only when no bundled
-            // file exists.
-            string bundled = Path.GetFullPath(Path.Combine(appBaseDirectory, BundledRelativePath));
-            if (File.Exists(bundled))
-            {
-                return bundled;
-            }
-
-            // The external file is used only with the explicit flag and a non-blank path.
+            // The external file is used only with the explicit flag and a non-blank path; then it
+            // takes precedence over the bundled copy, which every other caller gets.
             if (allowExternalDevelopmentOrTestFile && !string.IsNullOrWhiteSpace(externalFilePath))
             {
                 string external = Path.GetFullPath(externalFilePath!);
@@ -38,6 +31,12 @@ internal static class TencentWebSdkAsset
                 {
                     return external;
                 }
+            }
+
+            string bundled = Path.GetFullPath(Path.Combine(appBaseDirectory, BundledRelativePath));
+            if (File.Exists(bundled))
+            {
+                return bundled;
             }
 
             throw Unavailable();

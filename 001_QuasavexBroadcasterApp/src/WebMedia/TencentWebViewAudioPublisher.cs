@@ -167,18 +167,16 @@ public sealed class TencentWebViewAudioPublisher : IAudioPublisher
             throw new InvalidOperationException("CLIENT_PUSH_REFRESH_INVALID");
         }
         long generation;
-        bool needsBridgeApply;
         lock (_stateGate)
         {
             if (_activeGeneration < 1) throw new InvalidOperationException("WEB_PUBLISHER_NOT_ACTIVE");
-            // While publishing, the new URL is only stored; it is pushed to the bridge only in the
-            // other states, for example while starting or reconnecting.
-            needsBridgeApply = _state != PublisherState.Publishing;
+            // The new URL goes to the bridge in every state, publishing included: the page's push
+            // holds only the URL it was given, so a later reconnect must not fall back to the old one.
             _latestSignedUrl = refresh.SignedUrl;
             _latestUrlExpiry = refresh.UrlExpiresAt;
             generation = _activeGeneration;
         }
-        return needsBridgeApply ? ApplyRefreshAsync(refresh, generation, cancellationToken) : Task.CompletedTask;
+        return ApplyRefreshAsync(refresh, generation, cancellationToken);
     }
 
     private async Task ApplyRefreshAsync(RefreshSignedUrl refresh, long generation, CancellationToken cancellationToken)

@@ -63,7 +63,7 @@ public sealed class BridgeMessageTests
     }
 
     [Fact]
-    public void Sdk_asset_prefers_the_bundled_copy_and_allows_an_external_file_only_when_asked()
+    public void Sdk_asset_uses_an_external_file_only_when_asked_and_otherwise_the_bundled_copy()
     {
         string baseDirectory = Directory.CreateTempSubdirectory("qb-sdk-").FullName;
         string external = Path.Combine(baseDirectory, "external.js");
@@ -76,6 +76,7 @@ public sealed class BridgeMessageTests
         string bundled = Path.Combine(baseDirectory, TencentWebSdkAsset.BundledRelativePath);
         Directory.CreateDirectory(Path.GetDirectoryName(bundled)!);
         File.WriteAllText(bundled, "sdk");
-        Assert.Equal(bundled, TencentWebSdkAsset.ResolvePath(baseDirectory, true, external));
+        Assert.Equal(bundled, TencentWebSdkAsset.ResolvePath(baseDirectory, false, external));
+        Assert.Equal(external, TencentWebSdkAsset.ResolvePath(baseDirectory, true, external));
     }
 }

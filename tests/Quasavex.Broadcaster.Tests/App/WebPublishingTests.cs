@@ -32,6 +32,9 @@ public sealed class WebPublishingTests
     private static PublishSession Session(long generation, string url = "webrtc://push.example.com/live/s1?txSecret=a") => new(
         new TaskContext("t1", "l1", 1, "slot", "s1"), SensitiveUrl.FromAbsolute(url), DateTimeOffset.UtcNow.AddMinutes(10), generation);
 
+    private static RefreshSignedUrl Refresh(string url) => new(
+        "t1", "l1", 1, SignedUrlPurpose.CLIENT_PUSH, SensitiveUrl.FromAbsolute(url), DateTimeOffset.UtcNow.AddMinutes(20));
+
     [Fact]
     public async Task Publisher_starts_refreshes_switches_and_stops_through_the_bridge_host()
     {
@@ -47,10 +50,12 @@ public sealed class WebPublishingTests
 
         page.EmitPushStatus(1, 3);
         Assert.Equal((PublisherState.Reconnecting, false), (publisher.State, host.Evidence.HasConnectedLocalSendEvidence));
-        await publisher.UpdateSignedUrlAsync(new RefreshSignedUrl("t1", "l1", 1, SignedUrlPurpose.CLIENT_PUSH,
-            SensitiveUrl.FromAbsolute("webrtc://push.example.com/live/s1?txSecret=b"), DateTimeOffset.UtcNow.AddMinutes(20)), default);
+        await publisher.UpdateSignedUrlAsync(Refresh("webrtc://push.example.com/live/s1?txSecret=b"), default);
         Assert.Equal("webrtc://push.example.com/live/s1?txSecret=b", page.SignedUrl);
         Assert.Equal(PublisherState.Publishing, publisher.State);
+        // A refresh while publishing reaches the page too, so a later reconnect never uses the old URL.
+        await publisher.UpdateSignedUrlAsync(Refresh("webrtc://push.example.com/live/s1?txSecret=c"), default);
+        Assert.Equal(("webrtc://push.example.com/live/s1?txSecret=c", PublisherState.Publishing), (page.SignedUrl, publisher.State));
 
         _selected = Headset;
         await publisher.SwitchToSelectedMicrophoneAsync(default);
