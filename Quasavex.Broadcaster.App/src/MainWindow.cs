@@ -63,13 +63,13 @@ internal sealed class MainWindow : Window
     /// </summary>
     private async Task CheckForUpdateAsync()
     {
-        if (!Uri.TryCreate(Environment.GetEnvironmentVariable(QuasavexSka001UpdateService.ManifestUrlEnvironmentKey), UriKind.Absolute, out Uri? manifestUri))
+        if (!Uri.TryCreate(Environment.GetEnvironmentVariable(QuasavexUpdateService.ManifestUrlEnvironmentKey), UriKind.Absolute, out Uri? manifestUri))
         {
             return;
         }
 
         using var httpClient = new HttpClient();
-        var updates = new QuasavexSka001UpdateService(httpClient, manifestUri);
+        var updates = new QuasavexUpdateService(httpClient, manifestUri);
         BroadcasterUpdateCheckResult check = await updates.CheckAsync(CancellationToken.None);
         if (check.Manifest is null || MessageBox.Show(this,
                 $"发现新版本 {check.Manifest.Version}。\n{check.Manifest.ReleaseNotes}\n现在更新吗？", Title, MessageBoxButton.YesNo) != MessageBoxResult.Yes)

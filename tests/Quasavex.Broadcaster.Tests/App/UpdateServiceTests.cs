@@ -44,7 +44,7 @@ public sealed class UpdateServiceTests : IDisposable
     [Fact]
     public async Task A_newer_version_is_prepared_under_the_update_root()
     {
-        QuasavexSka001UpdateService service = Service(Manifest("2.0.0", Package(executable: true)));
+        QuasavexUpdateService service = Service(Manifest("2.0.0", Package(executable: true)));
         BroadcasterUpdateCheckResult result = await service.CheckAsync(default);
         Assert.Equal((BroadcasterUpdateCheckStatus.UpdateAvailable, new Version(2, 0, 0), "notes"),
             (result.Status, result.Manifest!.Version, result.Manifest.ReleaseNotes));
@@ -77,7 +77,7 @@ public sealed class UpdateServiceTests : IDisposable
             () => Service("manifest.json").CheckAsync(default))).Code);
     }
 
-    private QuasavexSka001UpdateService Service(string manifestName) => new(_client, new Uri(_baseUrl + manifestName));
+    private QuasavexUpdateService Service(string manifestName) => new(_client, new Uri(_baseUrl + manifestName));
 
     private string Manifest(string version, byte[] package)
     {

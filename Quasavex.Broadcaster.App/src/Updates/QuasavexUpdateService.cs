@@ -36,14 +36,14 @@ internal sealed record PreparedBroadcasterUpdate(string PackageDirectory, string
 /// Checks the release manifest and stages a verified package under the per-user update root that
 /// BroadcasterUpdateHelper enforces, ready for BroadcasterUpdateHelper.Launch.
 /// </summary>
-internal sealed class QuasavexSka001UpdateService
+internal sealed class QuasavexUpdateService
 {
     internal const string ManifestUrlEnvironmentKey = "QUASAVEX_UPDATE_MANIFEST_URL";
     private const string ExecutableName = "Quasavex.Broadcaster.App.exe";
     private readonly HttpClient _httpClient;
     private readonly Uri _manifestUri;
 
-    internal QuasavexSka001UpdateService(HttpClient httpClient, Uri manifestUri)
+    internal QuasavexUpdateService(HttpClient httpClient, Uri manifestUri)
     {
         _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
         _manifestUri = manifestUri ?? throw new ArgumentNullException(nameof(manifestUri));
