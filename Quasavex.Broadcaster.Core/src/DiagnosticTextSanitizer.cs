@@ -111,7 +111,7 @@ public static class DiagnosticTextSanitizer
 
         while (index < value.Length)
         {
-            if (TryMatchBroadcastUrlScheme(span, index, out var schemeLength) == false)
+            if (!TryMatchBroadcastUrlScheme(span, index, out var schemeLength))
             {
                 result.Add(value[index]);
                 index++;
@@ -415,8 +415,8 @@ public static class DiagnosticTextSanitizer
 
         for (var i = 0; i <= value.Length; i++)
         {
-            var isDelimiter = i == value.Length || value[i] is '.' ? true : false;
-            if (isDelimiter == false)
+            var isDelimiter = i == value.Length || value[i] is '.';
+            if (!isDelimiter)
             {
                 continue;
             }
@@ -432,7 +432,7 @@ public static class DiagnosticTextSanitizer
                 return false;
             }
 
-            if (int.TryParse(segment.ToString(), out var parsed) == false || parsed < 0 || parsed > 255)
+            if (!int.TryParse(segment.ToString(), out var parsed) || parsed < 0 || parsed > 255)
             {
                 return false;
             }
