@@ -8,7 +8,7 @@ namespace Quasavex.Broadcaster.App.WebMedia;
 /// </summary>
 internal static class TencentWebSdkAsset
 {
-    internal static readonly string BundledRelativePath = Path.Combine("WebMedia", "TencentAudioBridge", "vendor", "TXLivePusher-2.1.1.min.js");
+    internal static readonly string BundledRelativePath = Path.Combine("WebMedia", "TencentAudioBridge", "vendor", FileName);
     internal const string ExternalFileEnvironmentKey = "QUASAVEX_TENCENT_WEB_SDK_FILE";
     internal const string ApprovedSha256 = "585C323385EB2DC1274E569799B8EF923354AA8A0BD0196F7EFAB6C9BDE20A27";
     internal const string FileName = "TXLivePusher-2.1.1.min.js";
@@ -26,7 +26,7 @@ internal static class TencentWebSdkAsset
             // takes precedence over the bundled copy, which every other caller gets.
             if (allowExternalDevelopmentOrTestFile && !string.IsNullOrWhiteSpace(externalFilePath))
             {
-                string external = Path.GetFullPath(externalFilePath!);
+                string external = Path.GetFullPath(externalFilePath);
                 if (File.Exists(external))
                 {
                     return external;
