@@ -15,7 +15,7 @@ namespace Quasavex.Broadcaster.Core.Control;
 /// Inbound command parsing is fail-closed: malformed, unknown, or mismatched
 /// messages are rejected with a <see cref="ClientControlProtocolException"/>.
 /// </remarks>
-public static partial class ClientControlWireCodec
+public static class ClientControlWireCodec
 {
     /// <summary>
     /// CultureInvariant keeps \d and matching independent of the current culture. Fractional
